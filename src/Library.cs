@@ -81,6 +81,8 @@ public static class Library
     {
         private readonly Api.GameInfo game;
 
+        public Job(Api api, Api.GameInfo game) : base(api, game.SizeBytes) => this.game = game;
+
         protected override async Task WorkAsync()
         {
             var dir = GameDir(game.Slug);
