@@ -48,7 +48,7 @@ public class Api
     /// <summary>Null when the site no longer accepts the token; no answer at all throws.</summary>
     public async Task<User?> MeAsync()
     {
-        var response = await SendAsync(HttpMethod.Get, "/api/me");
+        using var response = await SendAsync(HttpMethod.Get, "/api/me");
         if (response.StatusCode == HttpStatusCode.Unauthorized) return null;
         return await ReadAsync<User>(await CheckedAsync(response));
     }
@@ -80,7 +80,7 @@ public class Api
     /// <summary>Null when the site offers no launcher build.</summary>
     public async Task<LauncherInfo?> LauncherAsync()
     {
-        var response = await CallAsync(HttpMethod.Get, "/api/launcher");
+        using var response = await CallAsync(HttpMethod.Get, "/api/launcher");
         return response.StatusCode == HttpStatusCode.NoContent ? null : await ReadAsync<LauncherInfo>(response);
     }
 

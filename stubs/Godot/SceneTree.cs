@@ -50,8 +50,8 @@ public class SceneTree
     /// <summary>Carries out a typed command; answers what went wrong, or null.</summary>
     public string? Command(string line)
     {
-        var (verb, argument) = line.Trim().IndexOf(' ') is var space and > 0
-            ? (line.Trim()[..space], line.Trim()[(space + 1)..]) : (line.Trim(), "");
+        var text = line.Trim();
+        var (verb, argument) = text.IndexOf(' ') is var space and > 0 ? (text[..space], text[(space + 1)..]) : (text, "");
         var shown = Walk(root).Where(IsShown).ToList();
         string? error = null;
         OnEngineThread(() =>

@@ -28,9 +28,10 @@ public class LauncherTests : IDisposable
         Assert.Contains("[Игрок]", tree.Screen());
         Click(Until(tree, "[Установить]"), "Установить");
         Until(tree, "[Играть]");
+        Until(Launch(), "(картинка)\nТихая гавань"); // now kept beside the installed game
 
         h.StopSite();
-        tree = Until(Launch(), "Нет связи с сайтом — показаны установленные игры");
+        tree = Until(Launch(), "Нет связи с сайтом — показаны установленные игры\n----\n(картинка)");
         Assert.Contains("[Игрок]", tree.Screen());
         Assert.Contains("Тихая гавань", tree.Screen());
         Assert.DoesNotContain("Звездопад", tree.Screen());

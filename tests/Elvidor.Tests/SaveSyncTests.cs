@@ -54,18 +54,24 @@ public class SaveSyncTests : IDisposable
         var tree = Installed(out _);
         Click(tree, "Играть");
         Until(tree, "<Сейвы в облаке>");
+        var api = h.SignIn();
         File.WriteAllText(Save(), "here");
-        h.SignIn().UploadSaveAsync("harbor", Zip("there")).Wait(); // another computer's
-
+        api.UploadSaveAsync("harbor", Zip("there")).Wait(); // another computer's
         Click(tree, "Играть");
         Click(Until(tree, "[Из облака]"), "Отмена");
         Click(Until(tree, "<Конфликт сейвов — выбрать>"), "Конфликт сейвов — выбрать");
-        Click(Until(tree, "[Из облака]"), "Отмена");
+        Click(Until(tree, "[Из облака]"), "С этого компьютера");
+        Until(tree, "<Сейвы в облаке>");
+        var sent = new ZipArchive(new MemoryStream(api.BytesAsync("/api/saves/harbor").Result)).Entries[0].Open();
+        Assert.Equal("here", new StreamReader(sent).ReadToEnd());
+
+        File.WriteAllText(Save(), "mine");
+        api.UploadSaveAsync("harbor", Zip("there")).Wait();
         Click(tree, "Играть");
         Click(Until(tree, "[Из облака]"), "Из облака");
-        Until(tree, "<Сейвы в облаке>");
-        Assert.Equal("here", File.ReadAllText(Path.Combine(Library.SavesDir("harbor") + ".backup", "slot1.sav")));
-        Assert.StartsWith("there\nplayed", File.ReadAllText(Save())); // and the game ran after the choice
+        // The game runs after the choice and adds its line to the cloud's save.
+        Assert.True(SpinWait.SpinUntil(() => { tree.Frame(); return File.ReadAllText(Save()).StartsWith("there\nplayed"); }, 20_000));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(Library.SavesDir("harbor") + ".backup", "slot1.sav")));
     }
 
     [Fact]

@@ -29,7 +29,11 @@ public class SelfUpdateTests : IDisposable
         var folder = Directory.CreateDirectory(Path.Combine(h.Dir, "launcher")).FullName;
         OS.ExecutablePath = Path.Combine(folder, "Elvidor");
 
+        File.WriteAllBytes(Path.Combine(folder, "update.part"), new byte[10]); // a broken start to resume from
+
         var tree = Until(new SceneTree(new Main()), "Вышла Elvidor 9.9.9   [Обновить и перезапустить]");
+        Click(tree, "Обновить и перезапустить");
+        Until(tree, "Архив скачался с ошибкой — попробуйте ещё раз   [Обновить и перезапустить]\n");
         Click(tree, "Обновить и перезапустить");
         while (!tree.Quitting) tree.Frame();
         Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "update", "Elvidor")));
