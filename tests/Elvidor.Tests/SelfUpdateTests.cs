@@ -49,7 +49,7 @@ public class SelfUpdateTests : IDisposable
         Process Start() => Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Elvidor"))
             { RedirectStandardInput = true, RedirectStandardOutput = true })!;
         var (shown, forward) = (new ManualResetEventSlim(), new ManualResetEventSlim());
-        var first = Start();
+        Process first = Start(), second = first;
         try
         {
             first.OutputDataReceived += (_, e) =>
@@ -59,11 +59,12 @@ public class SelfUpdateTests : IDisposable
             };
             first.BeginOutputReadLine();
             Assert.True(shown.Wait(10_000));
-            Assert.True(Start().WaitForExit(10_000));
+            second = Start();
+            Assert.True(second.WaitForExit(10_000));
             Assert.True(forward.Wait(5_000));
             first.StandardInput.WriteLine("quit");
             Assert.True(first.WaitForExit(10_000));
         }
-        finally { first.Kill(); }
+        finally { first.Kill(); second.Kill(); }
     }
 }
