@@ -26,8 +26,8 @@ public static class SaveSync
     public static State StateOf(string slug, string account)
     {
         var record = Read(slug, account);
-        var local = Fingerprint(slug);
         if (record?.Conflict == true) return State.Conflict;
+        var local = Fingerprint(slug);
         if (record == null) return local == "" ? State.None : State.Pending;
         return local == record.Local ? State.Synced : State.Pending;
     }

@@ -89,8 +89,9 @@ public static class Site
         {
             using var body = new MemoryStream();
             await http.Request.Body.CopyToAsync(body);
-            var info = new SaveInfo(slug, DateTime.UtcNow, Convert.ToHexStringLower(SHA256.HashData(body.ToArray())));
-            saves[(Me(http).Email, slug)] = (body.ToArray(), info);
+            var zip = body.ToArray();
+            var info = new SaveInfo(slug, DateTime.UtcNow, Convert.ToHexStringLower(SHA256.HashData(zip)));
+            saves[(Me(http).Email, slug)] = (zip, info);
             return info;
         });
         api.MapGet("/launcher", () => launcher.Build == null ? Results.NoContent()
@@ -103,8 +104,9 @@ public static class Site
     /// <summary>A build folder zipped once, with the SHA-256 that the launcher checks the download against.</summary>
     private static Archive Zip(string dir)
     {
-        using var zip = new MemoryStream();
-        ZipFile.CreateFromDirectory(dir, zip);
-        return new Archive(zip.ToArray(), Convert.ToHexStringLower(SHA256.HashData(zip.ToArray())));
+        using var stream = new MemoryStream();
+        ZipFile.CreateFromDirectory(dir, stream);
+        var zip = stream.ToArray();
+        return new Archive(zip, Convert.ToHexStringLower(SHA256.HashData(zip)));
     }
 }
