@@ -207,8 +207,10 @@ public abstract class ArchiveJob
         }
 
         Current = Stage.Checking;
-        await using var check = File.OpenRead(part);
-        var sha = Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(check));
+        string sha;
+        // Closed before a failed part is deleted below: Windows cannot delete a file still open.
+        await using (var check = File.OpenRead(part))
+            sha = Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(check));
         // The comparison is exact, so the expected hash must be lower-case hex.
         if (sha != sha256)
         {

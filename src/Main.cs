@@ -378,7 +378,8 @@ public partial class Main : Control
                 switch (job.Current)
                 {
                     case ArchiveJob.Stage.Downloading:
-                        label.Text = $"Скачиваю Elvidor {build.Version}: {FormatSize(job.Received)} из {FormatSize(job.Total)}";
+                        label.Text = $"Скачиваю Elvidor {build.Version}: {FormatSize(job.Received)}"
+                            + (job.Total > 0 ? $" из {FormatSize(job.Total)}" : "");
                         break;
                     case ArchiveJob.Stage.Checking or ArchiveJob.Stage.Unpacking:
                         label.Text = "Готовлю обновление…";
@@ -555,7 +556,7 @@ public partial class Main : Control
                         // With an unknown total (zero) the bar stays empty instead of dividing by
                         // zero.
                         bar.Value = job.Total > 0 ? (double)job.Received / job.Total : 0;
-                        label.Text = $"Скачиваю: {FormatSize(job.Received)} из {FormatSize(job.Total)}";
+                        label.Text = $"Скачиваю: {FormatSize(job.Received)}" + (job.Total > 0 ? $" из {FormatSize(job.Total)}" : "");
                         break;
                     case ArchiveJob.Stage.Checking:
                         bar.Value = 1;
@@ -752,7 +753,8 @@ public partial class Main : Control
             syncError = "";
         }
         catch (Api.ApiError e) { syncError = e.Message; }
-        catch (Exception e) when (e is System.IO.IOException or System.IO.InvalidDataException)
+        catch (Exception e) when (e is System.IO.IOException or System.IO.InvalidDataException
+                                       or UnauthorizedAccessException)
         {
             syncError = e.Message; // never let one game's bad saves kill the sync of the rest
         }
@@ -811,7 +813,7 @@ public partial class Main : Control
                 ShowConflictError(game.Slug, e.Message);
                 return;
             }
-            catch (Exception e) when (e is IOException or InvalidDataException)
+            catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException)
             {
                 syncing.Remove(game.Slug);
                 ShowConflictError(game.Slug, e.Message);
@@ -931,10 +933,9 @@ public partial class Main : Control
         {
             var bytes = await api.BytesAsync(url);
             var image = new Image();
-            // The decoder is chosen by the URL's extension, and anything that isn't .png or .webp
-            // is decoded as JPEG; a URL with a query string gets no usable extension and goes to
-            // JPEG.
-            var error = System.IO.Path.GetExtension(url).ToLowerInvariant() switch
+            // The decoder is chosen by the extension of the URL's path, without any query string,
+            // and anything that isn't .png or .webp is decoded as JPEG.
+            var error = System.IO.Path.GetExtension(url.Split('?')[0]).ToLowerInvariant() switch
             {
                 ".png" => image.LoadPngFromBuffer(bytes),
                 ".webp" => image.LoadWebpFromBuffer(bytes),
