@@ -34,9 +34,9 @@ public static class Library
     {
         if (!Directory.Exists(Root)) return new List<Installed>();
         return Directory.GetDirectories(Root)
-            .Select(Path.GetFileName)!
+            .Select(Path.GetFileName)
             .Where(n => !n.StartsWith('.'))
-            .Select(n => Find(n)!)
+            .Select(n => Find(n))
             .OfType<Installed>()
             .ToList();
     }
