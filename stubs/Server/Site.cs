@@ -1,5 +1,5 @@
-// Stand-in for the launcher's website (the real site can't be had here): every call of the protocol in
-// ../shared/PLAN.md, doing the real work over a data folder (--data; the sample in data/ by default). Accounts
+// Stand-in for the launcher's website (the real site can't be had here): every call that src/Api.cs makes,
+// doing the real work over a data folder (--data; the sample in data/ by default). Accounts
 // come from users.json, games from games/SLUG/ (each build zipped at start), the launcher from launcher/;
 // tokens and saves live in memory.
 using System.Collections.Concurrent;
